@@ -32,7 +32,7 @@ internal static class YokogawaServiceExtensions
         }
     }
 
-    internal static void FileExists(string filename)
+    internal static void FileExists(this string filename)
     {
         if (!File.Exists(filename))
             throw new FileNotFoundException($"File '{filename}' does not exist.");
@@ -42,7 +42,7 @@ internal static class YokogawaServiceExtensions
     /// Reads a file path from the given model parameter column. Throws if the path is empty or the
     /// file is missing, so callers always get an existing file.
     /// </summary>
-    internal static string GetFlashFile(ITEModelDataProvider modelReader, string columnName)
+    internal static string GetFlashFile(this ITEModelDataProvider modelReader, string columnName)
     {
         var result = modelReader.ReadModelParameters(columnName);
         if (string.IsNullOrEmpty(result))
