@@ -1,8 +1,9 @@
 // Stand-in for the Net Impress AZ29X remote controller's COM class (remote_class10Class). No
 // programmer, REMOTE program or COM is driven. A unit is a folder <root>/<ip>_<port>, where root is
 // the environment variable NETIMPRESS_UNITS, else "units" in the working folder; its models are the
-// subfolders NAME.YIM. Each instance keeps the connected unit, the selected model, the status text,
-// the buffer and the target device's memory, and computes every answer from them.
+// subfolders NAME.YIM, names upper-cased. Each instance keeps the connected unit, the selected
+// model, the status text, the buffer and the target device's memory, and computes every answer
+// from them.
 namespace AZ29X;
 
 public class remote_class10Class
@@ -31,7 +32,8 @@ public class remote_class10Class
         return true;
     }
 
-    private string ModelFolder(string name) => Path.Combine(unit!, name + ".YIM");
+    // The unit stores model names upper-cased, whatever case a call gives.
+    private string ModelFolder(string name) => Path.Combine(unit!, name.ToUpperInvariant() + ".YIM");
 
     private bool CanOperate() =>
         model == null ? Fail("No model is selected.")
