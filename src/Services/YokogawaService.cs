@@ -677,11 +677,11 @@ namespace YokogawaManager.Services
                                     dialogService.AskUser("Yokogawa Error", $"Error {Resource.In} Net Impress #{devIdx + 1}. {Resource.AskRetry}");
 
 
-                                // If cannot retry initialize programmers
+                                // If cannot retry initialize programmers at the next update
                                 if (retries <= 0)
                                 {
                                     NetImpressStates[devIdx] = NetImpressState.Initialize;
-                                    break;
+                                    return;
                                 }
                                 return;
                             }
