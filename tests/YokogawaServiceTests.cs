@@ -82,16 +82,14 @@ public class YokogawaServiceTests
     }
 
     [Fact]
-    public void UpdateNetImpress_WhenTheBufferSumNeverMatches_EndsNotReadyAndStartsOverNextTime()
+    public async Task UpdateNetImpress_WhenTheBufferSumNeverMatches_EndsNotReadyAndStartsOverNextTime()
     {
         using var bench = new Bench();
         // Both records load the same bytes: the file sums them twice, the buffer holds them once.
         var flashFile = bench.Write("DEMO.S19", "S10710000102030400\nS10710000102030400\n");
         var service = Bench.Open(Bench.Device(1));
 
-        var update = Task.Run(() => service.UpdateNetImpress(1, bench.Models));
-        Assert.True(update.Wait(TimeSpan.FromSeconds(20)));
-        Assert.False(update.Result);
+        Assert.False(await Task.Run(() => service.UpdateNetImpress(1, bench.Models)).WaitAsync(TimeSpan.FromSeconds(20)));
 
         File.WriteAllText(flashFile, "S10710000102030400\n");
         Assert.True(service.UpdateNetImpress(1, bench.Models));
