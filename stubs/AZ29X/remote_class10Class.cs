@@ -187,6 +187,7 @@ public class remote_class10Class
         var data = new SortedDictionary<int, byte>();
         foreach (var line in File.ReadLines(file).Select(l => l.Trim()))
         {
+            // S1, S2 and S3 records carry 2-, 3- and 4-byte addresses; other records are passed over.
             var addressLength = line.Length > 1 && line[0] == 'S' ? "123".IndexOf(line[1]) + 2 : 0;
             if (addressLength < 2)
                 continue;
