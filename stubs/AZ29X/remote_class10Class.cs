@@ -35,6 +35,8 @@ public class remote_class10Class
     // The unit stores model names upper-cased, whatever case a call gives.
     private string ModelFolder(string name) => Path.Combine(unit!, name.ToUpperInvariant() + ".YIM");
 
+    private int BufferSum => buffer.Values.Sum(b => b);
+
     private bool CanOperate() =>
         model == null ? Fail("No model is selected.")
         : buffer.Count == 0 ? Fail("The buffer is empty.")
@@ -108,10 +110,9 @@ public class remote_class10Class
     {
         if (model == null)
             return Fail("No model is selected.");
-        if (Directory.Exists(ModelFolder(newName)))
-            return Fail($"Model {newName} already exists.");
+        if (!create_module(newName))
+            return false;
 
-        Directory.CreateDirectory(ModelFolder(newName));
         foreach (var file in Directory.GetFiles(model))
             File.Copy(file, Path.Combine(ModelFolder(newName), Path.GetFileName(file)));
         return Done($"Model copied to {newName}.");
@@ -244,7 +245,7 @@ public class remote_class10Class
 
     public bool request_sum(ref int sum)
     {
-        sum = buffer.Values.Sum(b => b);
+        sum = BufferSum;
         return Done($"Sum {sum:X8}.");
     }
 
@@ -287,7 +288,7 @@ public class remote_class10Class
 
         foreach (var (address, value) in buffer)
             deviceMemory[address] = value;
-        programStatus = (buffer.Values.Sum(b => b) & 0xFF) << 8;
+        programStatus = (BufferSum & 0xFF) << 8;
         return Done("Program OK.");
     }
 
