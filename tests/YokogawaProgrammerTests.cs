@@ -58,5 +58,10 @@ public class YokogawaProgrammerTests
         programmer.LoadHexFile(bench.Models.ReadModelParameters("Net Impress Flash File"));
         Assert.Equal(Bench.FlashSum, programmer.Program());
         Assert.Equal(Bench.FlashSum, programmer.Read());
+
+        programmer.Disconnect();
+        Assert.False(programmer.IsConnected);
+        programmer.Connect();
+        Assert.True(programmer.IsConnected);
     }
 }

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using IDEA.CommonModels;
+using IDEA.CommonModels.Interfaces;
 using YokogawaManager.Services;
 
 namespace YokogawaManager.Tests;
@@ -55,11 +56,17 @@ public class YokogawaServiceTests
     public void UpdateNetImpress_WithoutAFlashFile_IsNotReadyUnlessLoadingIsSkipped()
     {
         using var bench = new Bench();
-        bench.Models.CurrentModel!.Parameters[YokogawaService.FlashFileColumnName] = "";
+        var flashFile = bench.Models.CurrentModel!.Parameters[YokogawaService.FlashFileColumnName];
+        bench.Models.CurrentModel.Parameters[YokogawaService.FlashFileColumnName] = "";
         var service = Bench.Open(Bench.Device(1));
 
         Assert.False(service.UpdateNetImpress(1, bench.Models));
         Assert.False(service.IsNetImpressReady(0));
+
+        // The next update starts over once the flash file is named.
+        bench.Models.CurrentModel.Parameters[YokogawaService.FlashFileColumnName] = flashFile;
+        Assert.True(service.UpdateNetImpress(1, bench.Models));
+        bench.Models.CurrentModel.Parameters[YokogawaService.FlashFileColumnName] = "";
 
         bench.Settings(", \"NetImpressSkipSrecLoading\": true");
         var skipping = Bench.Open(Bench.Device(1));
@@ -119,6 +126,21 @@ public class YokogawaServiceTests
         Assert.True(service.IsNetImpressReady(0));
         Assert.True(service.IsNetImpressReady(1));
         Assert.True(Directory.Exists(bench.Unit(4097, "DEMO")));
+
+        // One nest finds no current model: the other still passes the barrier, and the update ends.
+        Assert.False(await service.UpdateNetImpressAsync(service.DevCount, new ModelGoneOnce(bench.Models)).WaitAsync(TimeSpan.FromSeconds(20)));
+    }
+
+    /// <summary>
+    /// The host's models, but with no current model at the first ask.
+    /// </summary>
+    private sealed class ModelGoneOnce(ITEModelDataProvider models) : ITEModelDataProvider
+    {
+        private int asked;
+
+        public ITEReadableModel? GetCurrentModel() => Interlocked.Increment(ref asked) == 1 ? null : models.GetCurrentModel();
+
+        public string ReadModelParameters(string columnName) => models.ReadModelParameters(columnName);
     }
 
     [Fact]

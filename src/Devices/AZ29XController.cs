@@ -61,6 +61,8 @@ internal class AZ29XController : Device
         // this call.
         const string connectionType = @"E"; //Ethernet Connection
 
+        // Disconnect released the controller, so a reconnect makes a new one.
+        az29xController ??= new remote_class10Class();
         var result = az29xController.com_check(connectionType, Port, IP);
 
         if (!result)
@@ -74,8 +76,8 @@ internal class AZ29XController : Device
 
     internal void Disconnect()
     {
-        // After this, any other call on this instance throws NullReferenceException. A new
-        // controller is needed to connect again.
+        // After this, any other call on this instance throws NullReferenceException until Connect
+        // makes a new controller.
         az29xController = null;
         IsConnected = false;
         OnDisconnected?.Invoke(IP, Port);

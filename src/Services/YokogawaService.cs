@@ -554,7 +554,7 @@ namespace YokogawaManager.Services
             var currentScript = modelReader.GetCurrentModel();
             // A model change since the last run forces the model to be reselected; the first run
             // has no stored script and keeps its current state.
-            if (CurrentScript != null && CurrentScript.Id != currentScript.Id)
+            if (CurrentScript != null && CurrentScript.Id != currentScript?.Id)
             {
                 NetImpressStates[devIdx] = NetImpressState.ChangeModel;
             }
@@ -672,18 +672,19 @@ namespace YokogawaManager.Services
                             }
                         case NetImpressState.Error:
                             {
-                                // The user answer is not read; it only shows the error.
-                                if (dialogService != null)
-                                    dialogService.AskUser("Yokogawa Error", $"Error {Resource.In} Net Impress #{devIdx + 1}. {Resource.AskRetry}");
+                                // A "no" from the user ends the run as if no retries were left.
+                                if (dialogService != null && !dialogService.AskUser("Yokogawa Error", $"Error {Resource.In} Net Impress #{devIdx + 1}. {Resource.AskRetry}"))
+                                    retries = 0;
 
 
-                                // If cannot retry initialize programmers at the next update
+                                // Initialize the programmers now while retries remain, else at
+                                // the next update.
+                                NetImpressStates[devIdx] = NetImpressState.Initialize;
                                 if (retries <= 0)
                                 {
-                                    NetImpressStates[devIdx] = NetImpressState.Initialize;
                                     return;
                                 }
-                                return;
+                                break;
                             }
                     }
 
