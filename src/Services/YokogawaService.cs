@@ -112,7 +112,7 @@ namespace YokogawaManager.Services
             var tcp = device.Connection;
             try
             {
-                var settings =SettingsManager.Instance.GetNode<YokogawaSettings>("yokogawaSettings");
+                var settings =SettingsManager.Instance.GetNode<YokogawaSettings>(YokogawaSettings.Node);
                 // A failure writing the INI file is logged only, and the device is still created
                 // and connected.
                 IniHelperUtil.WriteIniSectionKeyValue(settings.NetImpressConfigFile,"TARGET_ADDRESS", tcp.IPAddress);
@@ -292,7 +292,7 @@ namespace YokogawaManager.Services
                 var script = modelReader.GetCurrentModel()
                              ?? throw new InvalidOperationException(Resource.CreateModelError + ", " +
                                                                     Resource.ScriptNull + ".");
-                var netImpressCMFile = SettingsManager.Instance.GetNode<YokogawaSettings>("yokogawaSettings").NetImpressCMFile;
+                var netImpressCMFile = SettingsManager.Instance.GetNode<YokogawaSettings>(YokogawaSettings.Node).NetImpressCMFile;
                 var netImpressBTPFile = modelReader.ReadModelParameters(BTPFileColumnName);
                 var netImpressPRMFile = modelReader.ReadModelParameters(PRMFileColumnName);
                 // Each path is checked for existence before the model is built on the programmer.
@@ -573,7 +573,7 @@ namespace YokogawaManager.Services
             // One retry budget is shared by buffer verification mismatches and exceptions in this
             // run.
             var retries = 3;
-            var settings = SettingsManager.Instance.GetNode<YokogawaSettings>("yokogawaSettings");
+            var settings = SettingsManager.Instance.GetNode<YokogawaSettings>(YokogawaSettings.Node);
             while (true)
             {
                 try
