@@ -374,8 +374,7 @@ internal class AZ29XController : Device
     /// </summary>
     internal bool DeviceIsBlank()
     {
-        var value = az29xController.blank();
-        return value;
+        return az29xController.blank();
     }
 
     internal void DeviceErase()

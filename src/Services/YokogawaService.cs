@@ -264,7 +264,7 @@ namespace YokogawaManager.Services
                 });
 
                 if (resultParallel.IsCompleted)
-                    return (Enumerable.All(NetImpressCanStart, s => s));
+                    return NetImpressCanStart.All(s => s);
 
             }
             catch (Exception e)

@@ -11,8 +11,7 @@ namespace YokogawaManager.Tests
     /// Test steps for the programmer on this.Nest; each step maps exceptions to a step result
     /// instead of letting them escape.
     /// </summary>
-    public class
-        YokogawaTestMethods : TestMethodPackageBase
+    public class YokogawaTestMethods : TestMethodPackageBase
     {
         #region Test Packge handling
 
