@@ -139,14 +139,14 @@ namespace YokogawaManager.Services
             try
             {
                 
-                var queueIndex = device.Id-1;
+                var devIdx = device.Id-1;
                 // Device Id is one-based; an Id past the number of devices opened so far is
                 // rejected here, and the device is still returned unconnected.
-                if (queueIndex < 0 || queueIndex >= NetImpressStates.Count)
+                if (devIdx < 0 || devIdx >= NetImpressStates.Count)
                 {
-                    throw new IndexOutOfRangeException($"Device Id is out of range of the yokogawa state colelction. Idx: {queueIndex}, Col Count: {NetImpressStates.Count}");
+                    throw new IndexOutOfRangeException($"Device Id is out of range of the yokogawa state colelction. Idx: {devIdx}, Col Count: {NetImpressStates.Count}");
                 }
-                NetImpressStates[queueIndex] = NetImpressState.Initialize;
+                NetImpressStates[devIdx] = NetImpressState.Initialize;
                 // Proceed to connect.
                 if (device.Enabled is false)
                 {
@@ -436,27 +436,27 @@ namespace YokogawaManager.Services
                 string rxAddress = string.Empty;
                 // The count field gives bytes after it (address, data, checksum); times two gives
                 // hex characters. Only uppercase hex is matched.
-                var byteCountDec = Convert.ToInt32(Regex.Match(line, @"(?<=S\d)([A-F0-9]{2})").Value, 16) * 2;
+                var hexCharCount = Convert.ToInt32(Regex.Match(line, @"(?<=S\d)([A-F0-9]{2})").Value, 16) * 2;
 
                 switch (rxType)
                 {
                     case "S1":
                         // Removes a 2-byte address and the 1-byte record checksum: count 0x13 = 19
                         // bytes = 38 chars, minus 6 leaves 32 chars, that is 16 data bytes.
-                        byteCountDec -= 6;
-                        rxData = Regex.Match(line, @"(?<=S\d[A-F0-9]{6})([A-F0-9]{" + byteCountDec + @"})").Value;
+                        hexCharCount -= 6;
+                        rxData = Regex.Match(line, @"(?<=S\d[A-F0-9]{6})([A-F0-9]{" + hexCharCount + @"})").Value;
                         rxAddress = @"(?<=S\d{3})([A-F0-9]{4})";
                         break;
                     case "S2":
                         // Removes a 3-byte address plus the record checksum, 8 hex characters.
-                        byteCountDec -= 8;
-                        rxData = Regex.Match(line, @"(?<=S\d[A-F0-9]{8})([A-F0-9]{" + byteCountDec + @"})").Value;
+                        hexCharCount -= 8;
+                        rxData = Regex.Match(line, @"(?<=S\d[A-F0-9]{8})([A-F0-9]{" + hexCharCount + @"})").Value;
                         rxAddress = @"(?<=S\d{3})([A-F0-9]{6})";
                         break;
                     case "S3":
                         // Removes a 4-byte address plus the record checksum, 10 hex characters.
-                        byteCountDec -= 10;
-                        rxData = Regex.Match(line, @"(?<=S\d[A-F0-9]{10})([A-F0-9]{" + byteCountDec + @"})").Value;
+                        hexCharCount -= 10;
+                        rxData = Regex.Match(line, @"(?<=S\d[A-F0-9]{10})([A-F0-9]{" + hexCharCount + @"})").Value;
                         rxAddress = @"(?<=S\d{3})([A-F0-9]{8})";
                         break;
                     default:
@@ -475,10 +475,10 @@ namespace YokogawaManager.Services
                 for (var i = 0; i < rxData.Length; i += 2)
                 {
                     // Each hex character pair becomes one byte, high nibble first.
-                    var auxByte1 = (byte)(rxData[i].GetCharValue() << 4);
-                    var auxByte2 = rxData[i + 1].GetCharValue();
+                    var highNibble = (byte)(rxData[i].GetCharValue() << 4);
+                    var lowNibble = rxData[i + 1].GetCharValue();
 
-                    sum += (byte)(auxByte1 | auxByte2);
+                    sum += (byte)(highNibble | lowNibble);
 
                 }
             }

@@ -66,9 +66,9 @@ namespace YokogawaManager.Tests
                
                 // EPV rethrows after its last attempt, so the catch below judges only the final
                 // error message.
-                var chkS = EPV(retries, waitBetweenRetries, isEEPROM);
+                var checksum = EPV(retries, waitBetweenRetries, isEEPROM);
 
-                return StepExecutionResult.CreatePassedResult($"Checksum {nameof(YokogawaEPV)}: {chkS:X4}");
+                return StepExecutionResult.CreatePassedResult($"Checksum {nameof(YokogawaEPV)}: {checksum:X4}");
             }
             catch (Exception e)
             {
